@@ -470,9 +470,9 @@ namespace Zalretec.SequenceDownUploader.HW.API
                 try
                 {
                     // Enum.Parse also accepts numeric text outside the defined members without
-                    // throwing, so an undefined code can be returned as a cast value instead of
-                    // Unknown.
-                    return (Enumerations.EnAppState)Enum.Parse(typeof(Enumerations.EnAppState), pingDevResult.DataRecList[0].Value.ToString());
+                    // throwing, so an undefined code is mapped to Unknown here.
+                    var appState = (Enumerations.EnAppState)Enum.Parse(typeof(Enumerations.EnAppState), pingDevResult.DataRecList[0].Value.ToString());
+                    return Enum.IsDefined(typeof(Enumerations.EnAppState), appState) ? appState : Enumerations.EnAppState.Unknown;
                 }
                 catch
                 {

@@ -6,8 +6,8 @@ namespace ObleRix.API.HAL
     {
         /// <summary>
         /// Writes the low length bytes as "#XX" pairs. On little-endian machines 0x1234 with length
-        /// 2 gives "#34#12". With bigEndian the bytes come high first, so a short length takes the
-        /// zero high bytes: length 2 gives "#00#00". Lengths above 4 throw.
+        /// 2 gives "#34#12". With bigEndian the same low bytes come high first: length 2 gives
+        /// "#12#34". Lengths above 4 throw.
         /// </summary>
         public static string ToHelpProtocol(this int value, int length, bool bigEndian = false)
         {
@@ -15,7 +15,7 @@ namespace ObleRix.API.HAL
             string retVal = string.Empty;
             if (bigEndian)
             {
-                tmpBytes.Reverse();
+                tmpBytes.Reverse(0, length);
             }
 
             for (int i = 0; i < length; i++)
