@@ -54,6 +54,7 @@ namespace ObleRix.Tests
         {
             string store = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Zalretec\ObleRix\API\";
             File.Delete(store + "DeviceList.xml");
+            File.Delete(store + "StandInDrive.xml");
 
             MotorControl.SetPreventDownloadingBool(true);
             Assert.Throws<FileNotFoundException>(() => MotorControl.SearchDevice("COM1"));
@@ -62,6 +63,10 @@ namespace ObleRix.Tests
             Assert.True(MotorControl.SearchDevice("COM1").Identified);
             Assert.True(File.Exists(store + "DeviceList.xml"));
             Assert.True(File.Exists(store + "StandInDrive.xml"));
+
+            // With downloading prevented again, the stored copies are used.
+            MotorControl.SetPreventDownloadingBool(true);
+            Assert.True(MotorControl.SearchDevice("COM1").Identified);
         }
 
         [Fact]
