@@ -15,7 +15,7 @@ namespace ObleRix.Tests
             Connection connection = Drives.Connect("COM1");
 
             DataTable ident = connection.TrackingDataList.Single(t => t.Command == "RI#0D").Get();
-            Assert.Equal(654321.007, (double)ident.DataRecList[0].Value, 6);
+            Assert.Equal(262222.007, (double)ident.DataRecList[0].Value, 6);
 
             byte[] block = new byte[] { 0x2E, 0xFB, 0x01, 0x05 }.Concat("Stand-in 12c"u8.ToArray()).ToArray();
             MotorControl.WriteSequence(connection, 0x0100, block);
@@ -25,6 +25,11 @@ namespace ObleRix.Tests
             Assert.Equal("Enabled=1 | Reverse=0 | Brake=1", memory.DataRecList[3].Value);
             Assert.Equal("Stand-in 12c", memory.DataRecList[4].Value);
             Assert.Contains("  - Mode                   : Speed\n", memory.ToString());
+
+            // A later read of the same table leaves the earlier table's values as they were.
+            MotorControl.WriteSequence(connection, 0x0100, new byte[16]);
+            connection.TrackingDataList.Single(t => t.Command == "DS#0D#XL2[0x0100]#CK").Get();
+            Assert.Equal("Speed", memory.DataRecList[2].Value);
 
             Assert.Equal(16.0, connection.OnlineDataList.Single().Get().DataRecList[0].Value);
         }
@@ -50,6 +55,11 @@ namespace ObleRix.Tests
             write.ParamsRequestEvent += (sender, args) => args.ParameterList.Select(p => (object)(p.Symbol == "$ad" ? 0x0200 : 300)).ToList();
             Assert.True(write.Send());
             Assert.All(MotorControl.ReadSequence(connection, 0x0200), b => Assert.Equal(255, b));
+
+            CommandTable wide = connection.CommandsList.Single(c => c.Command.Contains("#XL8"));
+            wide.ParamsRequestEvent += (sender, args) => new List<object> { 0x0400, 0x0706050403020100L, 0x0F0E0D0C0B0A0908L };
+            Assert.True(wide.Send());
+            Assert.Equal(Enumerable.Range(0, 16).Select(b => (byte)b), MotorControl.ReadSequence(connection, 0x0400));
         }
 
         [Fact]

@@ -23,7 +23,7 @@ namespace ObleRix.Tests
             Assert.All(connections, c =>
             {
                 Assert.Equal(123456, c.Firmware.ArticleNumber);
-                Assert.Equal(654321, c.ArticleNumber);
+                Assert.Equal(262222, c.ArticleNumber);
                 Assert.Equal(7, c.ArticleIndex);
                 Assert.Equal("Stand-in drive", c.ArticleDesignation);
             });

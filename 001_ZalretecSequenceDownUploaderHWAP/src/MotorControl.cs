@@ -15,8 +15,12 @@ namespace Zalretec.SequenceDownUploader.HW.API
         private static List<Connection> _Connections = new List<Connection>();
 
 
-        // Prevents accidentally downloading new sequences
-        public static bool PreventDownloading = true;
+        // Prevents accidentally downloading new sequences; reads and sets the HAL setting
+        public static bool PreventDownloading
+        {
+            get { return CommunicationManager.PreventDownloading; }
+            set { SetPreventDownloadingBool(value); }
+        }
         /// <summary>
         /// Runs once before first use, so the HAL starts with downloading blocked until a caller
         /// clears it.
@@ -24,7 +28,7 @@ namespace Zalretec.SequenceDownUploader.HW.API
         static MotorControl()
         {
             // Pass default value to the HAL
-            SetPreventDownloadingBool(PreventDownloading);
+            SetPreventDownloadingBool(true);
         }
       
 
@@ -44,8 +48,8 @@ namespace Zalretec.SequenceDownUploader.HW.API
         /// </summary>
         private static void ClearConnections()
         {
-            // The field starts non-null and is only ever replaced by a list, so this check never
-            // fails in the shown code.
+            // The field starts non-null and is never replaced, so this check never fails in the
+            // shown code.
             if (_Connections != null)
             {
                 foreach (Connection con in _Connections)
@@ -60,9 +64,8 @@ namespace Zalretec.SequenceDownUploader.HW.API
         /// </summary>
         public static void Dispose()
         {
-            // Locks on the current list object; SearchDevices and SearchDevice replace that
-            // object, so code waiting on the old list and code locking the new one are not
-            // excluded from each other.
+            // Locks on the list object, which is never replaced, so it excludes the searches and
+            // the device calls from each other.
             lock (_Connections)
             {
                 ClearConnections();
@@ -79,7 +82,7 @@ namespace Zalretec.SequenceDownUploader.HW.API
         {
             // Disposes any earlier connections before the scan, so Connection objects from a
             // previous search must not be used after this call.
-            ClearConnections();
+            Dispose();
 
             List<Connection> availibleConnections = new List<Connection>();
 
@@ -104,8 +107,8 @@ namespace Zalretec.SequenceDownUploader.HW.API
                 throw ex;
             }
 
-            // Stored without taking the lock, then used by Dispose and DisposeSystem.
-            _Connections = availibleConnections;
+            // Stored under the lock, then used by Dispose and DisposeSystem.
+            lock (_Connections) _Connections.AddRange(availibleConnections);
             return availibleConnections;
         }
 
@@ -122,7 +125,7 @@ namespace Zalretec.SequenceDownUploader.HW.API
         {
             // Earlier connections are disposed even if this port then fails to answer, which
             // leaves no connection tracked.
-            ClearConnections();
+            Dispose();
 
             List<Connection> availibleConnections = new List<Connection>();
 
@@ -153,7 +156,7 @@ namespace Zalretec.SequenceDownUploader.HW.API
                 throw ex;
             }
 
-            _Connections = availibleConnections;
+            lock (_Connections) _Connections.AddRange(availibleConnections);
             // The list holds exactly one entry here, so First never throws.
             return availibleConnections.First();
         }
@@ -418,9 +421,10 @@ namespace Zalretec.SequenceDownUploader.HW.API
                         {
                             List<Byte> desc1 = new List<byte>(connection.Send("DS#0D#XL2[0x0014]#CK", 18, true));
                             List<Byte> desc2 = new List<byte>(connection.Send("DS#0D#XL2[0x0024]#CK", 18, true));
-                            // Raw fallback joins both replies as hyphenated hex text, not as
-                            // characters, and trims four characters from the second part only.
-                            desc = BitConverter.ToString(desc1.ToArray()) + BitConverter.ToString(desc2.ToArray()).Substring(0, BitConverter.ToString(desc2.ToArray()).Length - 4);
+                            // Raw fallback joins the 16 data characters after the status byte of
+                            // both replies and trims four characters, as the table path does.
+                            desc = new string(desc1.Skip(1).Take(16).Concat(desc2.Skip(1).Take(16)).Select(b => (char)b).ToArray());
+                            desc = desc.Substring(0, desc.Length - 4);
                         }
                         catch
                         {

@@ -376,14 +376,15 @@ namespace ObleRix.API.HAL
                         }
                         else if (this.ParamsList[paramListIndex].Type == typeof(int) || this.ParamsList[paramListIndex].Type == typeof(uint) || 
                                  this.ParamsList[paramListIndex].Type == typeof(short) || this.ParamsList[paramListIndex].Type == typeof(ushort) || 
-                                 this.ParamsList[paramListIndex].Type == typeof(byte) || this.ParamsList[paramListIndex].Type == typeof(sbyte))
+                                 this.ParamsList[paramListIndex].Type == typeof(byte) || this.ParamsList[paramListIndex].Type == typeof(sbyte) ||
+                                 this.ParamsList[paramListIndex].Type == typeof(long))
                         {
-                            int index = (int)paramsListTask.Result[paramListIndex];
+                            long index = (long)paramsListTask.Result[paramListIndex];
                             if (this.ParamsList[paramListIndex].Max.HasValue && this.ParamsList[paramListIndex].Min.HasValue)
                             {
                                 // Integer values are clamped into [Min, Max]; for example, with
                                 // range -100..100 an input of 250 is sent as 100.
-                                index = Math.Max((int)this.ParamsList[paramListIndex].Min.Value, Math.Min((int)this.ParamsList[paramListIndex].Max.Value, index));
+                                index = Math.Max((long)this.ParamsList[paramListIndex].Min.Value, Math.Min((long)this.ParamsList[paramListIndex].Max.Value, index));
                             }
                             param = index.ToString();
                         }
@@ -392,9 +393,9 @@ namespace ObleRix.API.HAL
                             param = paramsListTask.Result[paramListIndex];
                         }
 
-                        // Replace changes every occurrence, so a symbol that is a substring of
-                        // another symbol also alters that one.
-                        command = command.Replace(this.ParamsList[paramListIndex].Symbol, param);
+                        // The symbol is replaced with its brackets, so a symbol that is a prefix of
+                        // another symbol leaves that one as it is.
+                        command = command.Replace("[" + this.ParamsList[paramListIndex].Symbol + "]", "[" + param + "]");
                     }
                 }
                 else
@@ -407,15 +408,20 @@ namespace ObleRix.API.HAL
         }
 
         /// <summary>
-        /// Sets the read timeout only for this send. If Send throws, the default timeout is not
-        /// restored.
+        /// Sets the read timeout only for this send. The default timeout is restored also when
+        /// Send throws.
         /// </summary>
         public bool SendWithTimeout(int readTimeoutMs)
         {
             this._SetReadTimeoutMs(readTimeoutMs);
-            bool ret = this.Send();
-            this._SetReadTimeoutMs(this._DefaultReadTimeoutMs);
-            return ret;
+            try
+            {
+                return this.Send();
+            }
+            finally
+            {
+                this._SetReadTimeoutMs(this._DefaultReadTimeoutMs);
+            }
         }
 
         /// <summary>
@@ -436,14 +442,14 @@ namespace ObleRix.API.HAL
                 {
                     if (list[i] is string str)
                     {
-                        command = command.Replace(this.ParamsList[i].Symbol, str);
+                        command = command.Replace("[" + this.ParamsList[i].Symbol + "]", "[" + str + "]");
                         continue;
                     }
                 }
-                // Anything that is not a string for a string parameter is converted to int, so
-                // fractions are rounded by Convert.ToInt32.
-                int value = Convert.ToInt32(list[i]);
-                command = command.Replace(this.ParamsList[i].Symbol, value.ToString());
+                // Anything that is not a string for a string parameter is converted to long, so
+                // fractions are rounded by Convert.ToInt64.
+                long value = Convert.ToInt64(list[i]);
+                command = command.Replace("[" + this.ParamsList[i].Symbol + "]", "[" + value.ToString() + "]");
             }
 
             return this.CheckResponse(this._SendFunction.Invoke(command));
@@ -452,9 +458,14 @@ namespace ObleRix.API.HAL
         public bool SendWithTimeout(int readTimeoutMs, params dynamic[] list)
         {
             this._SetReadTimeoutMs(readTimeoutMs);
-            bool ret = this.Send(list);
-            this._SetReadTimeoutMs(this._DefaultReadTimeoutMs);
-            return ret;
+            try
+            {
+                return this.Send(list);
+            }
+            finally
+            {
+                this._SetReadTimeoutMs(this._DefaultReadTimeoutMs);
+            }
         }
     }
 }

@@ -503,14 +503,13 @@ namespace ObleRix.API.HAL
         /// <summary>
         /// Sends "RI#0D" live and expects its first value to be a number of the form article.index.
         /// For example, 123456.007 gives article 123456 and index 7. This throws if that table is
-        /// absent. Because of floating point, the index can come out one lower than the decimals
-        /// suggest.
+        /// absent. The index is rounded, since the decimals are not exact in floating point.
         /// </summary>
         private void CompleteIdentification()
         {
             double devIdent = Convert.ToDouble(TrackingDataList.Find(data => data.Command == "RI#0D").Get().DataRecList[0].Value);
             ArticleNumber = (int)devIdent;
-            ArticleIndex = (byte)((devIdent * 1000) % 1000);
+            ArticleIndex = (byte)(Math.Round(devIdent * 1000) % 1000);
         }
 
         internal bool Identify(bool force = false)

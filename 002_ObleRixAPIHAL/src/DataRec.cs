@@ -107,5 +107,10 @@ namespace ObleRix.API.HAL
         {
             RawValue = array;
         }
+
+        internal DataRec Copy()
+        {
+            return (DataRec)MemberwiseClone();
+        }
     }
 }

@@ -26,12 +26,11 @@ namespace ObleRix.API.HAL
             ResponseLength = template.ResponseLength;
             UserLevel = template.UserLevel;
 
-            // This copies references only, so every DataTable from one template shares the same
-            // DataRec objects. A later Get refills them, which changes the values seen through
-            // earlier tables.
+            // Each DataTable gets its own copies of the template's records, so a later Get does not
+            // change the values seen through earlier tables.
             var tmpArray = new DataRec[template.DataRecList.Count];
             template.DataRecList.CopyTo(tmpArray);
-            DataRecList = tmpArray.ToList();
+            DataRecList = tmpArray.Select(dataRec => dataRec.Copy()).ToList();
 
             FillDataRecs(values);
         }

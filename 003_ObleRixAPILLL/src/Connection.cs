@@ -103,9 +103,9 @@ namespace ObleRix.API.LLL
             if (!protocol.Contains('[') || !protocol.Contains(']'))
                 throw new FormatException("Invalid command");
 
-            // The digit after "#XB" or "#XL" is the byte count and must be 1 to 4, e.g.
+            // The digit after "#XB" or "#XL" is the byte count and must be 1 to 8, e.g.
             // "#XB2[0x1234]".
-            if (!int.TryParse(protocol.Substring(3, 1), out int numOfBytes) || numOfBytes < 1 || 4 < numOfBytes)
+            if (!int.TryParse(protocol.Substring(3, 1), out int numOfBytes) || numOfBytes < 1 || 8 < numOfBytes)
                 throw new FormatException("Invalid command");
 
             protocol = protocol.Split(']').First();
@@ -115,15 +115,15 @@ namespace ObleRix.API.LLL
             bool msb = protocol[2] == 'B';
             protocol = protocol.Split('[').Last();
 
-            int value;
+            long value;
             if (protocol.Contains("0x"))
             {
                 protocol = protocol.Substring(2);
-                value = int.Parse(protocol, System.Globalization.NumberStyles.HexNumber);
+                value = long.Parse(protocol, System.Globalization.NumberStyles.HexNumber);
             }
             else
             {
-                value = int.Parse(protocol);
+                value = long.Parse(protocol);
             }
 
             byte[] array = BitConverter.GetBytes(value);
@@ -131,7 +131,7 @@ namespace ObleRix.API.LLL
             // BitConverter follows machine byte order; on a little-endian machine reversing gives
             // big-endian, and Skip keeps the low numOfBytes bytes. 0x1234 with two bytes gives 12
             // 34 for 'B', 34 12 for 'L'.
-            array = array.Reverse().Skip(4 - numOfBytes).ToArray();
+            array = array.Reverse().Skip(8 - numOfBytes).ToArray();
             if (msb)
                 return array;
             else
@@ -185,8 +185,8 @@ namespace ObleRix.API.LLL
             char tag = protocol[indexer + 2];
             switch (tag)
             {
-                case 'B': // Value MSB # 1-4 []
-                case 'L': // Value LSB # 1-4 []
+                case 'B': // Value MSB # 1-8 []
+                case 'L': // Value LSB # 1-8 []
                     return ConvertHashValueTag(protocol, ref indexer);
                 case 'S': // String # 1-X []
                     return ConvertHashStringTag(protocol, ref indexer);
@@ -325,13 +325,15 @@ namespace ObleRix.API.LLL
                 throw;
             }
             
-            for(int i = 0; i < rawResp.Length; i++)
+            for(int i = 0; i < Math.Max(rawResp.Length, COMMAND_LENGTH); i++)
             {
-                // The first three reply bytes must echo the command that was sent.
+                // The first three reply bytes must echo the command that was sent, also when fewer
+                // data bytes are expected.
                 if(i < 3 && buffer[i] != command[i])
                     throw new FormatException("Echo invalid!");
                 // Data starts after the echo; the trailing checksum byte is not returned.
-                rawResp[i] = buffer[i + 3];
+                if(i < rawResp.Length)
+                    rawResp[i] = buffer[i + 3];
             }
             
             return rawResp;

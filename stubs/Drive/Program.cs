@@ -13,7 +13,7 @@ namespace Stubs.Drive
 
         /// <summary>
         /// Arguments: firmware article (6 digits), firmware version (1.2.3), device article and
-        /// index (654321.007), application state code.
+        /// index (262222.007), application state code.
         /// </summary>
         public static int Main(string[] args)
         {
